@@ -1,0 +1,6 @@
+namespace zenvaLix.Services.ISO
+{
+    class Builder
+    {
+    }
+}
