@@ -286,7 +286,9 @@ namespace zenvaLix.Services.TCPIP
                     {
                         try
                         {
-                            if ((handler.Poll(1, SelectMode.SelectRead) && handler.Available == 0) || isSignOffSocket)
+                            // Under Mono a pending receive takes the data only after the socket polls readable:
+                            // a second look tells a closed peer from data just taken
+                            if ((handler.Poll(1, SelectMode.SelectRead) && handler.Available == 0 && handler.Poll(1, SelectMode.SelectRead) && handler.Available == 0) || isSignOffSocket)
                             {
                                 isSocketConnected = false;
                                 Global.getInstance().Log("LISTENER", "IsConnected", "Found disconnection", "handler.Poll(1, SelectMode.SelectRead:" + handler.Poll(1, SelectMode.SelectRead) +
@@ -373,7 +375,8 @@ namespace zenvaLix.Services.TCPIP
                                         SendCallBackStateObject Process = new SendCallBackStateObject
                                         {
                                             handler = handler,
-                                            Process = "WRITER"
+                                            Process = "WRITER",
+                                            buffer = byteData
                                         };
 
                                         handler.BeginSend(byteData, 0, byteData.Length, 0,
@@ -396,9 +399,9 @@ namespace zenvaLix.Services.TCPIP
                                         Global.getInstance().Log("WRITER", "VerifyCVCs", "ERROR", "Couldnt get STAN", null);
                                     }
                                 }
-
-                                Thread.Sleep(Global.getInstance().TimeOut);
                             }
+
+                            Thread.Sleep(Global.getInstance().TimeOut);
                         }
                         catch (Exception e)
                         {
@@ -1215,7 +1218,8 @@ namespace zenvaLix.Services.TCPIP
                 SendCallBackStateObject Process = new SendCallBackStateObject
                 {
                     Process = "LISTENER",
-                    handler = handler
+                    handler = handler,
+                    buffer = byteData
                 };
 
                 handler.BeginSend(byteData, 0, byteData.Length, 0,
