@@ -183,8 +183,16 @@ namespace zenvaLix.Tests
             return bytes;
         }
 
+        public string[] Exchange(string[] request)
+        {
+            Send(request);
+            return Receive();
+        }
+
+        // The service's listener starts its next read right after a reply: closing at once races it
         public void Dispose()
         {
+            Thread.Sleep(300);
             client.Close();
             Thread.Sleep(300);
         }

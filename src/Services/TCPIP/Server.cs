@@ -212,8 +212,16 @@ namespace zenvaLix.Services.TCPIP
 
                 // Read in all available data
                 SocketError errorCode;
-                handler.BeginReceive(state.buffer, 0, 65535, 0, out errorCode,
+                try
+                {
+                    handler.BeginReceive(state.buffer, 0, 65535, 0, out errorCode,
                         new AsyncCallback(ReadCallback), state);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // DisconnectCallback closed the handler since the last read: wait for the next connection
+                    errorCode = SocketError.NotConnected;
+                }
 
                 if (errorCode != SocketError.Success)
                 {
