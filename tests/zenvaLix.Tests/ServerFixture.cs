@@ -189,10 +189,9 @@ namespace zenvaLix.Tests
             return Receive();
         }
 
-        // The service's listener starts its next read right after a reply: closing at once races it
+        // The service notices the close and waits for the next connection: the next peer comes after that
         public void Dispose()
         {
-            Thread.Sleep(300);
             client.Close();
             Thread.Sleep(300);
         }

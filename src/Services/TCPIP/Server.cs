@@ -241,11 +241,12 @@ namespace zenvaLix.Services.TCPIP
             } // End of while
         }
 
+        // The endless loops below run on threads of their own: under Mono the reads' callbacks share the thread pool
         public async static void AcceptConnections()
         {
             try
             {
-                await Task.Run(() =>
+                await Task.Factory.StartNew(() =>
                 {
                     while (true)
                     {
@@ -276,7 +277,7 @@ namespace zenvaLix.Services.TCPIP
                             Global.getInstance().Log("LISTENER", "AcceptConnections", "ERROR Loop", "Exception Message : " + e.Message, null);
                         }
                     }
-                });
+                }, TaskCreationOptions.LongRunning);
             }
             catch (Exception e)
             {
@@ -288,15 +289,15 @@ namespace zenvaLix.Services.TCPIP
         {
             try
             {
-                await Task.Run(() =>
+                await Task.Factory.StartNew(() =>
                 {
                     while (true)
                     {
                         try
                         {
-                            // Under Mono a pending receive takes the data only after the socket polls readable:
-                            // a second look tells a closed peer from data just taken
-                            if ((handler.Poll(1, SelectMode.SelectRead) && handler.Available == 0 && handler.Poll(1, SelectMode.SelectRead) && handler.Available == 0) || isSignOffSocket)
+                            // The first poll waits up to 100 ms rather than spin a core. Under Mono a pending receive takes
+                            // the data only after the socket polls readable: a second look tells a closed peer from data just taken
+                            if ((handler.Poll(100000, SelectMode.SelectRead) && handler.Available == 0 && handler.Poll(1, SelectMode.SelectRead) && handler.Available == 0) || isSignOffSocket)
                             {
                                 isSocketConnected = false;
                                 Global.getInstance().Log("LISTENER", "IsConnected", "Found disconnection", "handler.Poll(1, SelectMode.SelectRead:" + handler.Poll(1, SelectMode.SelectRead) +
@@ -309,7 +310,7 @@ namespace zenvaLix.Services.TCPIP
                             Global.getInstance().Log("LISTENER", "AcceptConnections", "ERROR Loop", "Exception Message : " + e.Message, null);
                         }
                     }
-                });
+                }, TaskCreationOptions.LongRunning);
             }
             catch (Exception e)
             {
@@ -325,7 +326,7 @@ namespace zenvaLix.Services.TCPIP
                 AESEncDecryption encDec = new AESEncDecryption();
                 Encoding enc = Encoding.GetEncoding("iso-8859-1");
 
-                await Task.Run(() =>
+                await Task.Factory.StartNew(() =>
                 {
                     while (true)
                     {
@@ -416,7 +417,7 @@ namespace zenvaLix.Services.TCPIP
                             Global.getInstance().Log("WRITER", "VerifyCVCs", "Exception", "Exception Message : " + e.Message, null);
                         }
                     }
-                });
+                }, TaskCreationOptions.LongRunning);
             }
             catch (Exception e)
             {
