@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -43,6 +45,24 @@ namespace zenvaLix.Tests
                 Assert.Equal("0810", peer.Receive()[129]);
             }
             Assert.Equal("0810", ServerFixture.Sql("SELECT mti FROM iso_log WHERE stan = '900005' ORDER BY id DESC LIMIT 1"));
+        }
+
+        [Fact]
+        public void EchoIsInTheEventLogTheMessageLogAndTheHexDumps()
+        {
+            string stan = new Random().Next(100000, 999999).ToString();
+            using (Peer peer = new Peer())
+            {
+                Assert.Equal("0810", peer.Exchange(NetworkManagement(stan, "301"))[129]);
+            }
+
+            Assert.Equal("0800 0047,0810 0049", ServerFixture.Sql("SELECT string_agg(mti || ' ' || length_header, ',' ORDER BY id) FROM iso_log WHERE stan = @p0", stan));
+            Assert.Equal(1L, ServerFixture.Sql("SELECT count(*) FROM event_log WHERE description LIKE @p0", "Content:%" + stan + "%"));
+            Assert.Equal("ON", ServerFixture.Sql("SELECT value FROM service_status WHERE field = 'srv_status'"));
+            string folder = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "CardsService", "ISO", DateTime.Now.ToString("yyyy/MM/dd"));
+            string dumps = File.ReadAllText(Path.Combine(folder, DateTime.Now.ToString("dd") + ".txt"));
+            Assert.Contains("ReadContent", dumps);
+            Assert.Contains("00 49 30 38 31 30", dumps.Substring(dumps.LastIndexOf("SentContent")));
         }
     }
 }

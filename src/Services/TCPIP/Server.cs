@@ -384,8 +384,7 @@ namespace zenvaLix.Services.TCPIP
                                         SendCallBackStateObject Process = new SendCallBackStateObject
                                         {
                                             handler = handler,
-                                            Process = "WRITER",
-                                            buffer = byteData
+                                            Process = "WRITER"
                                         };
 
                                         handler.BeginSend(byteData, 0, byteData.Length, 0,
