@@ -5,7 +5,6 @@
 #                  background and the service in the foreground
 set -euo pipefail
 cd "$(dirname "$0")"
-export MONO_IOMAP=all
 
 install() {
     if ! command -v mono >/dev/null || ! command -v pg_lsclusters >/dev/null || ! command -v python3 >/dev/null; then
