@@ -147,18 +147,28 @@ namespace zenvaLix.Tests
         [Fact]
         public void SeveralMessagesInOneReadAreLoggedAndUnreadableReadsAlert()
         {
-            string first = NextStan(), second = NextStan();
+            string first = NextStan(), second = NextStan(), third = NextStan(), fourth = NextStan();
+            byte[] thirdEcho = Peer.Framed(Peer.Message("0800", 7, "1213190000", 11, third, 70, "301"));
+            byte[] fourthEcho = Peer.Framed(Peer.Message("0800", 7, "1213190000", 11, fourth, 70, "301"));
             using (Peer peer = new Peer())
             {
                 peer.Write(Peer.Framed(Peer.Message("0800", 7, "1213190000", 11, first, 70, "301"))
-                    .Concat(Peer.Framed(Peer.Message("0800", 7, "1213190000", 11, second, 70, "301"))).ToArray());
+                    .Concat(Peer.Framed(Peer.Message("0800", 7, "1213190000", 11, second, 70, "301"))).Concat(thirdEcho.Take(10)).ToArray());
                 Assert.Null(peer.Receive(1500));
+
+                // A message split across reads is answered once its rest has come
+                peer.Write(thirdEcho.Skip(10).ToArray());
+                Assert.Equal(third, peer.Receive()[11]);
+                peer.Write(fourthEcho.Take(10).ToArray());
+                Assert.Null(peer.Receive(500));
+                peer.Write(fourthEcho.Skip(10).ToArray());
+                Assert.Equal(fourth, peer.Receive()[11]);
 
                 peer.Write(new byte[] { 0, 7, (byte)'0', (byte)'8', (byte)'0', (byte)'0', (byte)'X', (byte)'Y', (byte)'Z' });
                 Assert.Null(peer.Receive(1500));
                 Assert.NotNull(WalletLine("35799000002\", \"text\": \"Couldn't parse ISOMessage"));
 
-                peer.Write(new byte[] { 0, 40, (byte)'0', (byte)'8', (byte)'0', (byte)'0' });
+                peer.Write(new byte[] { 0, 4, (byte)'0', (byte)'8', (byte)'0', (byte)'0', 0 });
                 Assert.Null(peer.Receive(1500));
                 Assert.NotNull(WalletLine("35799000002\", \"text\": \"Invalid Length Parsing"));
             }

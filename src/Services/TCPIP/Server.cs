@@ -22,6 +22,7 @@ namespace zenvaLix.Services.TCPIP
         static bool isSignOff = false;
         static bool isSignOffSocket = false;
         static string remoteEndpoint = "";
+        static string pendingContent = ""; // the start of a message whose rest comes in a later read
 
         private static string session;
         public static Socket handler;
@@ -268,6 +269,7 @@ namespace zenvaLix.Services.TCPIP
                                 isSocketConnected = true;
                                 isSignOff = false;
                                 isSignOffSocket = false;
+                                pendingContent = "";
                                 manualResetEvent.Set();
                                 if (Global.getInstance().isTrace) Global.getInstance().Log("LISTENER", "AcceptConnections", "manualResetEvent", "Thread : Set", null);
                             }
@@ -522,6 +524,8 @@ namespace zenvaLix.Services.TCPIP
                         Global.getInstance().LogBulk("LISTENER", "ReadCallback", "ReadContent", "Content:" + content, DateTime.Now, session);
                         Global.getInstance().LogBulk("LISTENER", "ReadCallback", "ReadContent", "Content Full Log:" + contentRaw, DateTime.Now, session);
 
+                        content = pendingContent + content;
+                        pendingContent = "";
                         string commandOrder = content.Substring(0, 2);
                         int totalBytes = Convert.ToInt32(AsciiToHex(commandOrder), 16);
                         bool sendReply = true;
@@ -530,7 +534,7 @@ namespace zenvaLix.Services.TCPIP
 
                         string[] DEIn = null;
 
-                        if (totalBytes == bytesRead - 2)
+                        if (totalBytes == content.Length - 2)
                         {
                             string message = content.Substring(2, totalBytes);
 
@@ -976,7 +980,7 @@ namespace zenvaLix.Services.TCPIP
                                                     {
                                                         TransactionCurrency = DEIn[ISO8583.getInstance().HashMapDENbr["Currency Code, Transaction"]],
                                                         SettlementCurrency = DEIn[ISO8583.getInstance().HashMapDENbr["Currency Code, Settlement"]],
-                                                        CardNumber = DEIn[ISO8583.getInstance().HashMapDENbr["Primary Account Number (PAN)"]],
+                                                        CardNumber = cardNoFinal,
                                                         RetrievalReferenceNo = DEIn[ISO8583.getInstance().HashMapDENbr["Retrieval Reference Number"]],
                                                         ReplacementAmountSettlement = isAmountPresent ? replacementAmount.Substring(12, 12) : "",
                                                         ReplacementAmountTransaction = isAmountPresent ? replacementAmount.Substring(0, 12) : "",
@@ -1139,6 +1143,12 @@ namespace zenvaLix.Services.TCPIP
                                 }
                             }
                         }
+                        else if (totalBytes > content.Length - 2)
+                        {
+                            pendingContent = content;
+                            sendReply = false;
+                            errorDescription = "Waiting for the rest of the message";
+                        }
                         else //Messages comming up : 0800/0810/0100/0200
                         {
                             try
@@ -1150,6 +1160,11 @@ namespace zenvaLix.Services.TCPIP
                                 {
                                     string commandOrderTmp = content.Substring(c, 2);
                                     int totalBytesTmp = Convert.ToInt32(AsciiToHex(commandOrderTmp), 16);
+                                    if (c + 2 + totalBytesTmp > content.Length)
+                                    {
+                                        pendingContent = content.Substring(c);
+                                        break;
+                                    }
                                     string messageTmp = content.Substring(c + 2, totalBytesTmp);
                                     result.Add(commandOrderTmp + messageTmp);
 
@@ -1165,7 +1180,7 @@ namespace zenvaLix.Services.TCPIP
                             catch (Exception)
                             {
                                 sendReply = false;
-                                errorDescription = "Length (" + totalBytes + ") not equal to bytes read (" + (bytesRead - 2) + ")";
+                                errorDescription = "Length (" + totalBytes + ") not equal to bytes read (" + (content.Length - 2) + ")";
                                 Global.getInstance().SendDirectSMS(Global.getInstance().mobileNbrsToAlert, "Invalid Length Parsing, Timestamp=" + DateTime.Now.ToString("yyyyMMddHHmmssfff"));
                             }
                         }
