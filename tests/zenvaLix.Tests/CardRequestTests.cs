@@ -147,13 +147,12 @@ namespace zenvaLix.Tests
         [Fact]
         public void SeveralMessagesInOneReadAreLoggedAndUnreadableReadsAlert()
         {
+            byte[] Echo(string stan) => Peer.Framed(Peer.Message("0800", 7, "1213190000", 11, stan, 70, "301"));
             string first = NextStan(), second = NextStan(), third = NextStan(), fourth = NextStan();
-            byte[] thirdEcho = Peer.Framed(Peer.Message("0800", 7, "1213190000", 11, third, 70, "301"));
-            byte[] fourthEcho = Peer.Framed(Peer.Message("0800", 7, "1213190000", 11, fourth, 70, "301"));
+            byte[] thirdEcho = Echo(third), fourthEcho = Echo(fourth);
             using (Peer peer = new Peer())
             {
-                peer.Write(Peer.Framed(Peer.Message("0800", 7, "1213190000", 11, first, 70, "301"))
-                    .Concat(Peer.Framed(Peer.Message("0800", 7, "1213190000", 11, second, 70, "301"))).Concat(thirdEcho.Take(10)).ToArray());
+                peer.Write(Echo(first).Concat(Echo(second)).Concat(thirdEcho.Take(10)).ToArray());
                 Assert.Null(peer.Receive(1500));
 
                 // A message split across reads is answered once its rest has come
