@@ -173,13 +173,13 @@ namespace zenvaLix.Services
         }
 
         // One row a message; isListener: sent or read by the listener, else by the CVC validation writer
-        public void pushISOLog(string tranSimID, string[] DE, string command, int length, string message, string remoteEndpoint, string session, bool isListener)
+        public void pushISOLog(string tranSimID, string[] DE, string lengthHeader, int length, string message, string remoteEndpoint, string session, bool isListener)
         {
             try
             {
                 Execute("INSERT INTO iso_log (process, tran_sim_id, mti, stan, rrn, response_code, length_header, length, message, remote_endpoint, session) " +
                     "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10)",
-                    isListener ? "LISTENER" : "WRITER", tranSimID, DE[129], DE[11], DE[37], DE[39], Server.AsciiToHex(command), length, NoNul(message), remoteEndpoint, session);
+                    isListener ? "LISTENER" : "WRITER", tranSimID, DE[129], DE[11], DE[37], DE[39], Server.AsciiToHex(lengthHeader), length, NoNul(message), remoteEndpoint, session);
             }
             catch (Exception e)
             {

@@ -379,9 +379,9 @@ namespace zenvaLix.Services.TCPIP
                                         bytes[0] = (byte)(length >> 8);
                                         bytes[1] = (byte)length;
 
-                                        string command = enc.GetString(bytes);
+                                        string lengthHeader = enc.GetString(bytes);
 
-                                        byte[] byteData = enc.GetBytes(command + message);
+                                        byte[] byteData = enc.GetBytes(lengthHeader + message);
 
                                         SendCallBackStateObject Process = new SendCallBackStateObject
                                         {
@@ -402,7 +402,7 @@ namespace zenvaLix.Services.TCPIP
                                         DEOutLog[cvvIndex] = Global.getInstance().DE123BeforeCVV + new string('*', (cvv ?? "").Length) + Global.getInstance().DE123AfterCVV;
                                         string messageLog = string.IsNullOrEmpty(cvv) || string.IsNullOrEmpty(DEOut[cvvIndex]) ? message : message.Replace(DEOut[cvvIndex], DEOutLog[cvvIndex]);
 
-                                        Global.getInstance().pushISOLog("CVCValidation", DEOutLog, command, length, messageLog, remoteEndpoint, session, false);
+                                        Global.getInstance().pushISOLog("CVCValidation", DEOutLog, lengthHeader, length, messageLog, remoteEndpoint, session, false);
                                     }
                                     else
                                     {
@@ -526,8 +526,8 @@ namespace zenvaLix.Services.TCPIP
 
                         content = pendingContent + content;
                         pendingContent = "";
-                        string commandOrder = content.Substring(0, 2);
-                        int totalBytes = Convert.ToInt32(AsciiToHex(commandOrder), 16);
+                        string lengthHeader = content.Substring(0, 2);
+                        int totalBytes = Convert.ToInt32(AsciiToHex(lengthHeader), 16);
                         bool sendReply = true;
                         string errorDescription = "";
                         string TranSimID = "";
@@ -538,7 +538,7 @@ namespace zenvaLix.Services.TCPIP
                         {
                             string message = content.Substring(2, totalBytes);
 
-                            Global.getInstance().LogBulk("LISTENER", "ReadCallback", "ReadContent", "Content Length Ascii :" + commandOrder + "," +
+                            Global.getInstance().LogBulk("LISTENER", "ReadCallback", "ReadContent", "Content Length Ascii :" + lengthHeader + "," +
                                 "Msg Length Dec : " + totalBytes, DateTime.Now, session);
 
                             try
@@ -559,7 +559,7 @@ namespace zenvaLix.Services.TCPIP
                                 Array.Copy(DEIn, DEInCopy, DEIn.Length);
 
                                 //Push an ISO Log
-                                Global.getInstance().pushISOLog(null, DEInCopy, commandOrder, totalBytes, message, remoteEndpoint, session, true);
+                                Global.getInstance().pushISOLog(null, DEInCopy, lengthHeader, totalBytes, message, remoteEndpoint, session, true);
 
                                 string messageType = DEIn[129];
 
@@ -1158,20 +1158,20 @@ namespace zenvaLix.Services.TCPIP
 
                                 for (int c = 0; c < content.Length; c++)
                                 {
-                                    string commandOrderTmp = content.Substring(c, 2);
-                                    int totalBytesTmp = Convert.ToInt32(AsciiToHex(commandOrderTmp), 16);
+                                    string lengthHeaderTmp = content.Substring(c, 2);
+                                    int totalBytesTmp = Convert.ToInt32(AsciiToHex(lengthHeaderTmp), 16);
                                     if (c + 2 + totalBytesTmp > content.Length)
                                     {
                                         pendingContent = content.Substring(c);
                                         break;
                                     }
                                     string messageTmp = content.Substring(c + 2, totalBytesTmp);
-                                    result.Add(commandOrderTmp + messageTmp);
+                                    result.Add(lengthHeaderTmp + messageTmp);
 
                                     c = c + 1 + totalBytesTmp;
 
                                     DEInTmp = ISO8583.getInstance().Parse(messageTmp);
-                                    Global.getInstance().pushISOLog(null, DEInTmp, commandOrderTmp, totalBytesTmp, messageTmp, remoteEndpoint, session, true);
+                                    Global.getInstance().pushISOLog(null, DEInTmp, lengthHeaderTmp, totalBytesTmp, messageTmp, remoteEndpoint, session, true);
                                 }
 
                                 sendReply = false;
@@ -1232,11 +1232,11 @@ namespace zenvaLix.Services.TCPIP
                 bytes[0] = (byte)(length >> 8);
                 bytes[1] = (byte)length;
 
-                string command = enc.GetString(bytes);
+                string lengthHeader = enc.GetString(bytes);
 
-                Global.getInstance().LogBulk("LISTENER", "Reply", "Start", "Sending reply : " + command + message, DateTime.Now, session);
+                Global.getInstance().LogBulk("LISTENER", "Reply", "Start", "Sending reply : " + lengthHeader + message, DateTime.Now, session);
 
-                byte[] byteData = enc.GetBytes(command + message);
+                byte[] byteData = enc.GetBytes(lengthHeader + message);
 
                 SendCallBackStateObject Process = new SendCallBackStateObject
                 {
@@ -1248,7 +1248,7 @@ namespace zenvaLix.Services.TCPIP
                 handler.BeginSend(byteData, 0, byteData.Length, 0,
                     new AsyncCallback(SendCallback), Process);
 
-                Global.getInstance().pushISOLog(TranSimID, DE, command, length, message, remoteEndpoint, session, true);
+                Global.getInstance().pushISOLog(TranSimID, DE, lengthHeader, length, message, remoteEndpoint, session, true);
                 Global.getInstance().LogBulk("LISTENER", "Reply", "End", "Sent", DateTime.Now, session);
 
             }
