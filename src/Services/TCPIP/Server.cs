@@ -383,14 +383,14 @@ namespace zenvaLix.Services.TCPIP
 
                                         byte[] byteData = enc.GetBytes(lengthHeader + message);
 
-                                        SendCallBackStateObject Process = new SendCallBackStateObject
+                                        SendCallBackStateObject sendState = new SendCallBackStateObject
                                         {
                                             handler = handler,
                                             Process = "WRITER"
                                         };
 
                                         handler.BeginSend(byteData, 0, byteData.Length, 0,
-                                            new AsyncCallback(SendCallback), Process);
+                                            new AsyncCallback(SendCallback), sendState);
 
                                         cvcVal.SystemTraceAuditNumber = stan.ToString().PadLeft(6, '0');
                                         cvcVal.RetrievalReferenceNumber = retrievalRefNo;
@@ -1238,7 +1238,7 @@ namespace zenvaLix.Services.TCPIP
 
                 byte[] byteData = enc.GetBytes(lengthHeader + message);
 
-                SendCallBackStateObject Process = new SendCallBackStateObject
+                SendCallBackStateObject sendState = new SendCallBackStateObject
                 {
                     Process = "LISTENER",
                     handler = handler,
@@ -1246,7 +1246,7 @@ namespace zenvaLix.Services.TCPIP
                 };
 
                 handler.BeginSend(byteData, 0, byteData.Length, 0,
-                    new AsyncCallback(SendCallback), Process);
+                    new AsyncCallback(SendCallback), sendState);
 
                 Global.getInstance().pushISOLog(TranSimID, DE, lengthHeader, length, message, remoteEndpoint, session, true);
                 Global.getInstance().LogBulk("LISTENER", "Reply", "End", "Sent", DateTime.Now, session);
@@ -1267,31 +1267,30 @@ namespace zenvaLix.Services.TCPIP
             try
             {
                 // Retrieve the socket from the state object.
-                SendCallBackStateObject Process = (SendCallBackStateObject)ar.AsyncState;
-                Global.getInstance().LogBulk(Process.Process, "SendCallback", "Start", "Sending server data", DateTime.Now, session);
+                SendCallBackStateObject sendState = (SendCallBackStateObject)ar.AsyncState;
+                Global.getInstance().LogBulk(sendState.Process, "SendCallback", "Start", "Sending server data", DateTime.Now, session);
 
-                Socket handler = Process.handler;
+                Socket handler = sendState.handler;
 
                 // Complete sending the data to the remote device.
                 int byteSent = handler.EndSend(ar);
 
                 // There  might be more data, so store the data received so far.
 
-                StateObject state = (StateObject)ar.AsyncState;
                 Encoding enc = Encoding.GetEncoding("iso-8859-1");
-                state.sb.Append(enc.GetString(state.buffer, 0, byteSent));
+                sendState.sb.Append(enc.GetString(sendState.buffer, 0, byteSent));
 
-                String content = state.sb.ToString();
+                String content = sendState.sb.ToString();
 
                 // Trim buffer
-                int n = state.buffer.Length - 1;
-                while (n >= 0 && state.buffer[n] == 0)
+                int n = sendState.buffer.Length - 1;
+                while (n >= 0 && sendState.buffer[n] == 0)
                 {
                     --n;
                 }
 
                 byte[] buff = new byte[n + 1];
-                Array.Copy(state.buffer, buff, n + 1);
+                Array.Copy(sendState.buffer, buff, n + 1);
 
                 int currentIndex = 0;
                 var chunkSizeContent = 16;
@@ -1300,7 +1299,7 @@ namespace zenvaLix.Services.TCPIP
                 while (currentIndex <= buff.Length - 1)
                 {
                     byte[] part = new byte[buff.Length - currentIndex >= 16 ? chunkSizeContent : buff.Length - currentIndex];
-                    Array.Copy(state.buffer, currentIndex, part, 0, buff.Length - currentIndex >= 16 ? chunkSizeContent : buff.Length - currentIndex);
+                    Array.Copy(sendState.buffer, currentIndex, part, 0, buff.Length - currentIndex >= 16 ? chunkSizeContent : buff.Length - currentIndex);
                     contentRaw += BitConverter.ToString(part).Replace("-", " ") + "     " + content.Substring(currentIndex, buff.Length - currentIndex >= 16 ? chunkSizeContent : buff.Length - currentIndex) + Environment.NewLine;
                     currentIndex += chunkSizeContent;
                 }
@@ -1308,10 +1307,10 @@ namespace zenvaLix.Services.TCPIP
 
                 if (isSignOff)
                 {
-                    Global.getInstance().Log(Process.Process, "SendCallback", "SignOFF", "Should Disconnect", session);
+                    Global.getInstance().Log(sendState.Process, "SendCallback", "SignOFF", "Should Disconnect", session);
                     isSignOffSocket = true;
                 }
-                Global.getInstance().LogBulk(Process.Process, "SendCallback", "End", " Sent", DateTime.Now, session);
+                Global.getInstance().LogBulk(sendState.Process, "SendCallback", "End", " Sent", DateTime.Now, session);
             }
             catch (InstanceException ie)
             {
