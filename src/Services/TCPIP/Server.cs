@@ -215,7 +215,7 @@ namespace zenvaLix.Services.TCPIP
                 SocketError errorCode;
                 try
                 {
-                    handler.BeginReceive(state.buffer, 0, 65535, 0, out errorCode,
+                    handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, out errorCode,
                         new AsyncCallback(ReadCallback), state);
                 }
                 catch (ObjectDisposedException)
@@ -460,8 +460,7 @@ namespace zenvaLix.Services.TCPIP
 
         public static void ReadCallback(IAsyncResult ar)
         {
-            DateTime date = DateTime.Now;
-            string timestamp = date.ToString("yyyyMMddHHmmssfff");
+            string timestamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
             Stopwatch myTimer = new Stopwatch();
             myTimer.Start();
 
@@ -511,13 +510,12 @@ namespace zenvaLix.Services.TCPIP
 
                         int currentIndex = 0;
                         var chunkSizeContent = 16;
-                        currentIndex = 0;
                         string contentRaw = "";
                         while (currentIndex <= buff.Length - 1)
                         {
-                            byte[] part = new byte[buff.Length - currentIndex >= 16 ? chunkSizeContent : buff.Length - currentIndex];
-                            Array.Copy(state.buffer, currentIndex, part, 0, buff.Length - currentIndex >= 16 ? chunkSizeContent : buff.Length - currentIndex);
-                            contentRaw += BitConverter.ToString(part).Replace("-", " ") + "     " + content.Substring(currentIndex, buff.Length - currentIndex >= 16 ? chunkSizeContent : buff.Length - currentIndex) + Environment.NewLine;
+                            byte[] part = new byte[buff.Length - currentIndex >= chunkSizeContent ? chunkSizeContent : buff.Length - currentIndex];
+                            Array.Copy(state.buffer, currentIndex, part, 0, buff.Length - currentIndex >= chunkSizeContent ? chunkSizeContent : buff.Length - currentIndex);
+                            contentRaw += BitConverter.ToString(part).Replace("-", " ") + "     " + content.Substring(currentIndex, buff.Length - currentIndex >= chunkSizeContent ? chunkSizeContent : buff.Length - currentIndex) + Environment.NewLine;
                             currentIndex += chunkSizeContent;
                         }
                         ISOLogFile("ReadCallback", "ReadContent", "Content Full Log:" + Environment.NewLine + contentRaw, session);
@@ -1154,7 +1152,6 @@ namespace zenvaLix.Services.TCPIP
                             try
                             {
                                 string[] DEInTmp = null;
-                                List<string> result = new List<string>();
 
                                 for (int c = 0; c < content.Length; c++)
                                 {
@@ -1166,7 +1163,6 @@ namespace zenvaLix.Services.TCPIP
                                         break;
                                     }
                                     string messageTmp = content.Substring(c + 2, totalBytesTmp);
-                                    result.Add(lengthHeaderTmp + messageTmp);
 
                                     c = c + 1 + totalBytesTmp;
 
@@ -1294,13 +1290,12 @@ namespace zenvaLix.Services.TCPIP
 
                 int currentIndex = 0;
                 var chunkSizeContent = 16;
-                currentIndex = 0;
                 string contentRaw = "";
                 while (currentIndex <= buff.Length - 1)
                 {
-                    byte[] part = new byte[buff.Length - currentIndex >= 16 ? chunkSizeContent : buff.Length - currentIndex];
-                    Array.Copy(sendState.buffer, currentIndex, part, 0, buff.Length - currentIndex >= 16 ? chunkSizeContent : buff.Length - currentIndex);
-                    contentRaw += BitConverter.ToString(part).Replace("-", " ") + "     " + content.Substring(currentIndex, buff.Length - currentIndex >= 16 ? chunkSizeContent : buff.Length - currentIndex) + Environment.NewLine;
+                    byte[] part = new byte[buff.Length - currentIndex >= chunkSizeContent ? chunkSizeContent : buff.Length - currentIndex];
+                    Array.Copy(sendState.buffer, currentIndex, part, 0, buff.Length - currentIndex >= chunkSizeContent ? chunkSizeContent : buff.Length - currentIndex);
+                    contentRaw += BitConverter.ToString(part).Replace("-", " ") + "     " + content.Substring(currentIndex, buff.Length - currentIndex >= chunkSizeContent ? chunkSizeContent : buff.Length - currentIndex) + Environment.NewLine;
                     currentIndex += chunkSizeContent;
                 }
                 ISOLogFile("SendCallback", "SentContent", "Content Full Log:" + Environment.NewLine + contentRaw, session);
